@@ -284,11 +284,9 @@ namespace ConsoleDemo
                         return;
                     }
                     int n32PixelFormat = (int)i64;
-                    // Bits 16-23 of the pixel-format value are masked and shifted right by 19,
-                    // which is the bit count divided by 8; multiplied by 8 it gives the bit count
-                    // again. An 8-bit format such as 0x01080001 gives 0x080000 >> 19 = 1, and 1 *
-                    // 8 = 8, so only 8-bit formats are saved.
-                    if (((n32PixelFormat & 0x00FF0000) >> 19) * 8 == 8)
+                    // Bits 16-23 of the pixel-format value are the bit count, so only formats
+                    // whose bit count is 8, such as 0x01080001, are saved.
+                    if (((n32PixelFormat & 0x00FF0000) >> 16) == 8)
                     {
                         // Create new Bitmap object
                         Bitmap picture = new Bitmap(n32Width, n32Height, PixelFormat.Format8bppIndexed);
@@ -305,10 +303,10 @@ namespace ConsoleDemo
                         BitmapData bitmapData = picture.LockBits(new Rectangle(Point.Empty, picture.Size), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
                         IntPtr ptr = IntPtr.Zero;
                         ptr = bitmapData.Scan0;
-                        // The copy length is the payload size, not the bitmap's stride times
-                        // height, so the write is only correct when rows carry no padding and the
-                        // payload is exactly width * height bytes.
-                        System.Runtime.InteropServices.Marshal.Copy(byBufferARGB, 0, ptr, n32PayloadSize);
+                        // The bitmap's rows are Stride bytes apart, rounded up to 4, so the frame is
+                        // copied row by row, Width bytes to each row.
+                        for (int y = 0; y < n32Height; y++)
+                            System.Runtime.InteropServices.Marshal.Copy(byBufferARGB, y * n32Width, ptr + y * bitmapData.Stride, n32Width);
                         picture.UnlockBits(bitmapData);
                         System.Console.WriteLine("[INFO] - Save image...");
                         picture.Save("image.bmp");
