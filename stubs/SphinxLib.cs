@@ -278,7 +278,8 @@ public static class SphinxLib
         header.PixelType = (UInt32)camera.PixelFormat;
         header.SizeX = (UInt32)camera.Width;
         header.SizeY = (UInt32)camera.Height;
-        for (int i = 0; i < camera.PayloadSize; i++)
+        Int64 payloadSize = camera.PayloadSize;
+        for (int i = 0; i < payloadSize; i++)
             buffer[i] = (byte)(i % camera.Width + i / camera.Width + header.FrameCounter);
         return 0;
     }
