@@ -7,9 +7,8 @@ from PIL import Image
 EXE = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'bin', 'Debug', 'net48', 'ConsoleDemo.exe')
 
 
-def camera(ip='127.0.0.2', name='lo', width=642, height=5, pixel_format='0x01080001', packet='576;9000;8', mtu=1500,
-           mask='255.255.255.0'):
-    return f'Maker;Model {ip};1.2.3;{ip};127.0.0.1;{mask};{name};{width};{height};{pixel_format};{packet};{mtu}'
+def camera(ip='127.0.0.2', name='lo', width=642, height=5, pixel_format='0x01080001', packet='576;9000;8', mtu=1500):
+    return f'Maker;Model {ip};1.2.3;{ip};127.0.0.1;255.255.255.0;{name};{width};{height};{pixel_format};{packet};{mtu}'
 
 
 def start(tmp_path, *cameras):
