@@ -74,10 +74,13 @@ namespace ConsoleDemo
                 System.Console.Write("Select Device: ");
                 String InputBuf;
                 InputBuf = System.Console.ReadLine();
-                // The device number is 1-based and is not range-checked. Input of 0 or more than
-                // Count indexes outside discovery.param, and non-numeric input throws
-                // FormatException.
-                byDeviceNum = Byte.Parse(InputBuf);
+                // The device number is 1-based; input that is not a number from 1 to Count ends
+                // the program before any camera is opened.
+                if (!Byte.TryParse(InputBuf, out byDeviceNum) || byDeviceNum < 1 || byDeviceNum > discovery.Count)
+                {
+                    System.Console.WriteLine("[ERROR] - Select Device[" + InputBuf + "]");
+                    return;
+                }
                 System.Console.WriteLine("Device: {0:D}", byDeviceNum);
             }
             else
@@ -98,8 +101,8 @@ namespace ConsoleDemo
             connection.adapter_name = new char[discovery.param[byDeviceNum - 1].adapter_name.Length];
             Array.Copy(discovery.param[byDeviceNum - 1].adapter_name, connection.adapter_name, discovery.param[byDeviceNum - 1].adapter_name.Length);
             System.Console.WriteLine(connection.adapter_name);
-            // cbErr is kept in a local for the life of Main, so the delegate is not collected
-            // while the native side can still call back.
+            // The native side keeps only a pointer to cbErr, so GC.KeepAlive after GEVClose keeps
+            // the delegate from being collected while it can still call back.
             CallbackError cbErr = new CallbackError(CallbackErr);
             ushort wError = GEVInit(byDeviceNum, ref connection, cbErr, (byte)0, (ushort)1);
             if (wError != (ushort)0)
@@ -336,6 +339,7 @@ namespace ConsoleDemo
                     GetErrorString(byDeviceNum, wError, out str);
                     System.Console.WriteLine("[ERROR] - GEVClose[" + str + "]");
                 }
+                GC.KeepAlive(cbErr);
             }
         }
     }
