@@ -211,7 +211,7 @@ namespace ConsoleDemo
 
                 // The frame buffer is sized once from PayloadSize and reused for every frame, so
                 // each grab overwrites the previous image.
-                byte[] byBufferARGB = new byte[n32PayloadSize];
+                byte[] byImageBuffer = new byte[n32PayloadSize];
 
                 System.Console.WriteLine("-------------- Start acquisition continuous mode with any key. ------------");
                 System.Console.WriteLine("--------------- Cancel acquisition with any key. --------------");
@@ -241,7 +241,7 @@ namespace ConsoleDemo
                 // error and retries without any pause.
                 while (System.Console.KeyAvailable == false)
                 {
-                    wError = GEVGetImageBuffer(byDeviceNum, out sImageHeader, byBufferARGB);
+                    wError = GEVGetImageBuffer(byDeviceNum, out sImageHeader, byImageBuffer);
                     if (wError != (ushort)0)
                     {
                         GetErrorString(byDeviceNum, wError, out str);
@@ -309,7 +309,7 @@ namespace ConsoleDemo
                         // The bitmap's rows are Stride bytes apart, rounded up to 4, so the frame is
                         // copied row by row, Width bytes to each row.
                         for (int y = 0; y < n32Height; y++)
-                            System.Runtime.InteropServices.Marshal.Copy(byBufferARGB, y * n32Width, ptr + y * bitmapData.Stride, n32Width);
+                            System.Runtime.InteropServices.Marshal.Copy(byImageBuffer, y * n32Width, ptr + y * bitmapData.Stride, n32Width);
                         picture.UnlockBits(bitmapData);
                         System.Console.WriteLine("[INFO] - Save image...");
                         picture.Save("image.bmp");
