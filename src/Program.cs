@@ -250,8 +250,8 @@ namespace ConsoleDemo
                     }
                     System.Console.WriteLine("[INFO] - FrameCounter: {0:D}", sImageHeader.FrameCounter);
                 }
-                /* A key has been pressed; wError2 holds the result of the last frame request */
-                ushort wError2 = wError;
+                /* A key has been pressed; wFrameError holds the result of the last frame request */
+                ushort wFrameError = wError;
                 // This reads the key that ended the loop, so the later "End with any key" prompt
                 // waits for a new key press.
                 System.Console.ReadKey();
@@ -267,7 +267,7 @@ namespace ConsoleDemo
                     return;
                 }
 
-                if (wError2 == (ushort)0)
+                if (wFrameError == (ushort)0)
                 {
                     /* Report Frame Parameter */
                     System.Console.WriteLine("[INFO] - FrameCounter: {0:D}", sImageHeader.FrameCounter);
