@@ -304,12 +304,10 @@ namespace ConsoleDemo
                         picture.Palette = palette;
 
                         BitmapData bitmapData = picture.LockBits(new Rectangle(Point.Empty, picture.Size), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                        IntPtr ptr = IntPtr.Zero;
-                        ptr = bitmapData.Scan0;
                         // The bitmap's rows are Stride bytes apart, rounded up to 4, so the frame is
                         // copied row by row, Width bytes to each row.
                         for (int y = 0; y < n32Height; y++)
-                            System.Runtime.InteropServices.Marshal.Copy(byImageBuffer, y * n32Width, ptr + y * bitmapData.Stride, n32Width);
+                            System.Runtime.InteropServices.Marshal.Copy(byImageBuffer, y * n32Width, bitmapData.Scan0 + y * bitmapData.Stride, n32Width);
                         picture.UnlockBits(bitmapData);
                         System.Console.WriteLine("[INFO] - Save image...");
                         picture.Save("image.bmp");
