@@ -39,7 +39,7 @@ namespace ConsoleDemo
             {
                 // cbDisc must stay referenced while the call runs, because the native side calls
                 // it to report progress.
-                GEVDiscovery(unmanagedPointer, cbDisc, (UInt32)400, false, 0);
+                GEVDiscovery(unmanagedPointer, cbDisc, 400, false, 0);
                 discovery = (DISCOVERY)Marshal.PtrToStructure(unmanagedPointer, typeof(DISCOVERY));
             }finally
             {
@@ -95,16 +95,16 @@ namespace ConsoleDemo
             connection.IP_CANCam = discovery.param[byDeviceNum - 1].IP;
             // The control, data and message ports must match the port passed to
             // GEVOpenStreamChannel below.
-            connection.PortCtrl = (UInt32)49149;
-            connection.PortData = (UInt32)49150;
-            connection.PortMessage = (UInt32)49151;
+            connection.PortCtrl = 49149;
+            connection.PortData = 49150;
+            connection.PortMessage = 49151;
             connection.adapter_name = new char[discovery.param[byDeviceNum - 1].adapter_name.Length];
             Array.Copy(discovery.param[byDeviceNum - 1].adapter_name, connection.adapter_name, discovery.param[byDeviceNum - 1].adapter_name.Length);
             System.Console.WriteLine(connection.adapter_name);
             // The native side keeps only a pointer to cbErr, so GC.KeepAlive after GEVClose keeps
             // the delegate from being collected while it can still call back.
             CallbackError cbErr = new CallbackError(CallbackErr);
-            ushort wError = GEVInit(byDeviceNum, ref connection, cbErr, (byte)0, (ushort)1);
+            ushort wError = GEVInit(byDeviceNum, ref connection, cbErr, 0, 1);
             if (wError != (ushort)0)
             {
                 /* Error Handling */
@@ -131,7 +131,7 @@ namespace ConsoleDemo
 
                 /* GEVOpenStreamChannel */
 
-                wError = GEVOpenStreamChannel(byDeviceNum, connection.AdapterIP, connection.PortData, (UInt32)0);
+                wError = GEVOpenStreamChannel(byDeviceNum, connection.AdapterIP, connection.PortData, 0);
                 if (wError != (ushort)0)
                 {
                     /* Error Handling */
@@ -153,7 +153,7 @@ namespace ConsoleDemo
                 }
                 ushort minValue;
                 if (sParameter.Min == -1)
-                    minValue = (ushort)0;
+                    minValue = 0;
                 else
                     minValue = (ushort)sParameter.Min;
                 // A bound of -1 means the camera reports no limit; the search then runs from 0 and
@@ -217,7 +217,7 @@ namespace ConsoleDemo
                 System.Console.WriteLine("--------------- Cancel acquisition with any key. --------------");
                 System.Console.ReadKey();
 
-                wError = GEVAcquisitionStart(byDeviceNum, (UInt32)0);
+                wError = GEVAcquisitionStart(byDeviceNum, 0);
                 if (wError != (ushort)0)
                 {
                     /* Error Handling */
